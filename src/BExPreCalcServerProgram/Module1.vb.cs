@@ -233,7 +233,7 @@ namespace BExPrecalcServerProgram
 
             Trace.Listeners.Add(pTracelist);
             Trace.AutoFlush = true;
-            Trace.Write("I,615,Trace File refreshed " + gettimestring() + "," + gettimestring());
+            Trace.WriteLine("I,615,Trace File refreshed " + gettimestring() + "," + gettimestring());
 
 
         }
