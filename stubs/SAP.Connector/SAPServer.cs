@@ -55,9 +55,10 @@ namespace SAP.Connector
         {
             foreach (var gateway in Servers.GroupBy(s => new { s.GatewayHost, s.GatewayService }))
             {
+                string name = gateway.Key.GatewayHost + " " + gateway.Key.GatewayService;
                 SAPServer[] registered = gateway.Where(s => s.ProgramID != "").ToArray();
                 foreach (SAPServer server in gateway.Except(registered))
-                    server.OnError("no program ID: not registered at gateway " + gateway.Key.GatewayHost + " " + gateway.Key.GatewayService);
+                    server.OnError("no program ID: not registered at gateway " + name);
                 if (registered.Length == 0) continue;
                 TcpListener listener;
                 try
@@ -68,7 +69,7 @@ namespace SAP.Connector
                 catch (Exception ex)
                 {
                     foreach (SAPServer server in registered)
-                        server.OnError("gateway " + gateway.Key.GatewayHost + " " + gateway.Key.GatewayService + " cannot be opened: " + ex.Message);
+                        server.OnError("gateway " + name + " cannot be opened: " + ex.Message);
                     continue;
                 }
                 new Thread(() => Accept(listener, registered)) { IsBackground = true }.Start();
