@@ -98,6 +98,7 @@ namespace BExPrecalcServerProgram
 
             Trace.Listeners.Add(pTracelist);
 
+            pRK?.Close();
             pRK = Registry.ClassesRoot.OpenSubKey("SAP.BusinessExplorer.Analyzer\\BW_PRECALC\\Servers");
             Trace.AutoFlush = true;
 
@@ -115,6 +116,7 @@ namespace BExPrecalcServerProgram
                 sprogid = Conversions.ToString(psubkey.GetValue("PROGID", ""));
                 var pGWHOST = Conversions.ToString(psubkey.GetValue("GWHOST", ""));
                 var pGWSERVICE = Conversions.ToString(psubkey.GetValue("GWSERVICE", ""));
+                psubkey.Close();
 
                 // RFC Server
 
@@ -175,6 +177,7 @@ namespace BExPrecalcServerProgram
                     Trace.WriteLine("E,617,Error initializing Event Queue:" + ex.Message);
                 }
             }
+            pRK.Close();
 
 
 
