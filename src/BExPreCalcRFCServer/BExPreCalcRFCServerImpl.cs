@@ -8,7 +8,7 @@ namespace BExPreCalcRFCServer
     {
         public string pInstanceName;
 
-        public delegate void TraceStep(BExPreCalcRFCServerImpl iINstance, int Messagenr, string Class, string Message, string[] Params);
+        public delegate void TraceStep(BExPreCalcRFCServerImpl iInstance, int Messagenr, string Class, string Message, string[] Params);
         public event TraceStep TraceStepEvent;
 
         public delegate void ClearLogFile();

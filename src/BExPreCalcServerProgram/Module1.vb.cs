@@ -50,8 +50,8 @@ namespace BExPrecalcServerProgram
         private static TextWriterTraceListener pTracelist;
         private static string pTraceFilename;
 
-        private static int pIntances = 1;
-        private static EventLog pEvtenlog = new EventLog();
+        private static int pInstances = 1;
+        private static EventLog pEventlog = new EventLog();
 
         // Event PRocessing
         [AccessedThroughProperty("pEventClass")]
@@ -86,7 +86,7 @@ namespace BExPrecalcServerProgram
             piter = 0;
 
 
-            pEvtenlog.Source = "SAP BW Precalcultion Service";
+            pEventlog.Source = "SAP BW Precalcultion Service";
             pHost = new SAPServerHost();
 
 
@@ -132,7 +132,7 @@ namespace BExPrecalcServerProgram
                 try
                 {
 
-                    pEvtenlog.WriteEntry(psubkeyname + ": Parameters PROGID:" + sprogid + " GWHOST:" + pGWHOST + " GWSERVICE: " + pGWSERVICE, EventLogEntryType.Information);
+                    pEventlog.WriteEntry(psubkeyname + ": Parameters PROGID:" + sprogid + " GWHOST:" + pGWHOST + " GWSERVICE: " + pGWSERVICE, EventLogEntryType.Information);
 
                 }
                 catch (Exception ex)
@@ -194,7 +194,7 @@ namespace BExPrecalcServerProgram
         }
 
         // LOGGING
-        private static void pRfcServer_TraceStepEvent(BExPreCalcRFCServer.BExPreCalcRFCServerImpl iINstance, int Messagenr, string Class, string Message, string[] Params)
+        private static void pRfcServer_TraceStepEvent(BExPreCalcRFCServer.BExPreCalcRFCServerImpl iInstance, int Messagenr, string Class, string Message, string[] Params)
         {
             int i;
             string Paramstring = default;
