@@ -75,7 +75,6 @@ namespace BExPrecalcServerProgram
         {
             RegistryKey psubkey;
             string sprogid;
-            int piter;
             string[] pInstancesregistry;
             RegistryKey pRK = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("SAP.BusinessExplorer.Analyzer\\BW_PRECALC");
             // retrieve Settings
@@ -83,7 +82,6 @@ namespace BExPrecalcServerProgram
             // the Parameters are started with the Registry Key "HKEY_CLASSES_ROOT\SAP.BusinessExplorer.Analyzer\BW_PRECALC\Servers"  
             // Every subkey represents one Instance of Precalculation service with DWORD Value "Instances" 
 
-            piter = 0;
 
 
             pEventlog.Source = "SAP BW Precalcultion Service";
@@ -106,7 +104,7 @@ namespace BExPrecalcServerProgram
             // loop through Instances
 
 
-            pInstancesregistry = (string[])Array.CreateInstance(typeof(string), 3);
+            pInstancesregistry = new string[3];
 
 
             foreach (string psubkeyname in pRK.GetSubKeyNames())
@@ -167,8 +165,6 @@ namespace BExPrecalcServerProgram
                     pRfcServer1.TraceStepEvent += new BExPreCalcRFCServer.BExPreCalcRFCServerImpl.TraceStep(pRfcServer_TraceStepEvent);
                     pRfcServer1.ClearLogEvent += new BExPreCalcRFCServer.BExPreCalcRFCServerImpl.ClearLogFile(flushTrace);
 
-                    bool pdiab;
-                    pdiab = false;
                     Trace.WriteLine("I,612,try to initialize Event Queue");
                 }
                 catch (Exception ex)
@@ -184,7 +180,7 @@ namespace BExPrecalcServerProgram
 
             Trace.WriteLine("I,613,All Instances initialized Host started");
             pHost.Start();
-            string senter = Console.ReadLine();
+            Console.ReadLine();
         }
 
         private static string gettimestring()
@@ -205,13 +201,13 @@ namespace BExPrecalcServerProgram
                     Paramstring = Paramstring + "," + Params[i];
                 }
             }
-            Trace.WriteLine(Class + "," + Conversions.ToString(Messagenr) + "," + Message + Paramstring + "");
+            Trace.WriteLine(Class + "," + Conversions.ToString(Messagenr) + "," + Message + Paramstring);
             switch (Class)
             {
                 case "E":
                     try
                     {
-                        EventLog.WriteEntry("SAP BW Precalcultion Service", Class + "," + Conversions.ToString(Messagenr) + "," + Message + Paramstring, EventLogEntryType.Error, Messagenr, Conversions.ToShort("1"));
+                        EventLog.WriteEntry("SAP BW Precalcultion Service", Class + "," + Conversions.ToString(Messagenr) + "," + Message + Paramstring, EventLogEntryType.Error, Messagenr, 1);
                     }
                     catch (Exception ex)
                     {
@@ -230,9 +226,8 @@ namespace BExPrecalcServerProgram
             Trace.Listeners.Remove(pTracelist);
 
             File.Delete(pTraceFilename);
-            var pTracelistNEW_ = new TextWriterTraceListener(pTraceFilename);
-            pTracelistNEW_.Flush();
-            pTracelist = pTracelistNEW_;
+            pTracelist = new TextWriterTraceListener(pTraceFilename);
+            pTracelist.Flush();
 
             Trace.Listeners.Add(pTracelist);
             Trace.AutoFlush = true;

@@ -53,11 +53,6 @@ namespace Microsoft.VisualBasic.CompilerServices
         {
             return Value.ToString();
         }
-
-        public static short ToShort(string Value)
-        {
-            return short.Parse(Value);
-        }
     }
 }
 
